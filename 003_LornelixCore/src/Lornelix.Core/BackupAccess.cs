@@ -1,0 +1,7 @@
+namespace Lornelix.Core;
+
+public sealed record BackupAccess(
+    string Name,
+    string SourceFingerprint,
+    WatchState[] Watches
+);
