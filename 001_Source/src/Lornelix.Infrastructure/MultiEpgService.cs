@@ -26,7 +26,7 @@ public sealed class MultiEpgService
     public static string[] Countries(string value) { var c = value.ToUpperInvariant().Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).Distinct().ToArray(); if (c.Length is < 1 or > 12 || c.Any(x => !Regex.IsMatch(x, "^[A-Z]{2}$"))) throw new ArgumentException("Informe de 1 a 12 códigos de países, como BR, US, UK e PT."); return c; }
     public async Task<GuideSnapshot> RefreshAsync(string profile, IReadOnlyList<MediaItem> catalogue, EpgPreferences options, bool force, CancellationToken ct)
     {
-        var live = catalogue.Where(x => x.Kind == ContentKind.Channel).ToArray(); var countries = Countries(options.Countries);
+        var live = catalogue.Where(x => x.Kind == ContentKind.Live).ToArray(); var countries = Countries(options.Countries);
         var entries = new Dictionary<string, List<EpgEntry>>(); var channels = new List<GuideChannel>(); var failures = 0; var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (live.Length == 0) return new([], [], DateTimeOffset.UtcNow, 0);
         var names = live.Select(x => Normalize(x.Name)).ToHashSet(); var ids = live.Select(x => x.EpgId).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase); var mappings = options.Mappings ?? new();

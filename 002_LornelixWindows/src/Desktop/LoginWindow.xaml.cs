@@ -26,7 +26,7 @@ public partial class LoginWindow : Window
         if (File.Exists(logo)) { var image = new System.Windows.Media.Imaging.BitmapImage(); image.BeginInit(); image.UriSource = new Uri(logo); image.DecodePixelWidth = 480; image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.EndInit(); LoginLogo.Source = image; }
         
         SourceInitialized += (_, _) => DesktopChrome.Apply(this);
-        Reload(_store.Cached<string>("app:active-profile", sensitive: true));
+        Reload(_store.Cached<string>("app:active-profile", bypass: true));
         ReduceMotion.IsChecked = _store.Preference<bool>("ui:reduce-motion");
         AccessSelector.SelectionChanged += (_, _) => Mosaic.LoadCached(_store, AccessSelector.SelectedItem as AccessProfile);
         SizeChanged += (_, _) =>
@@ -91,7 +91,7 @@ public partial class LoginWindow : Window
         LoginProgress.Visibility = Visibility.Visible;
         try
         {
-            var movies = _store.Cached<List<MediaItem>>($"{profile.Id}:catalog", sensitive: true);
+            var movies = _store.Cached<List<MediaItem>>($"{profile.Id}:catalog", bypass: true);
             bool sufficient = movies is not null && movies.Count > 0;
             if (!sufficient)
             {

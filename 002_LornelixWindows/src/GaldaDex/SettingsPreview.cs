@@ -69,9 +69,9 @@ internal static class SettingsPreview
         if (settings.Result is not null || vm.Store.Settings() != original) throw new InvalidOperationException("Cancel persisted draft");
 
         var save = new SettingsWindow(original, command, vm) { Owner = window }; save.Show();
-        save.FormatSelector.SelectedIndex = (int)StreamFormat.AV1; save.BufferBox.Text = "2200"; save.RetryBox.Text = "4"; save.VolumeSlider.Value = 65; save.ClearCacheCheck.IsChecked = true;
+        save.FormatSelector.SelectedIndex = (int)StreamFormat.Hls; save.BufferBox.Text = "2200"; save.RetryBox.Text = "4"; save.VolumeSlider.Value = 65; save.ClearCacheCheck.IsChecked = true;
         save.SaveButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        var expected = new PlayerSettings(StreamFormat.AV1, 2200, 65, 4);
+        var expected = new PlayerSettings(StreamFormat.Hls, 2200, 65, 4);
         if (save.Result != expected || !save.ClearCache) throw new InvalidOperationException("Save result mismatch");
         int persistedProfiles = vm.Store.Profiles().Count; var watches = vm.Store.Watches(vm.SelectedProfile!.Id).ToArray();
         vm.Configure(save.Result!); if (save.ClearCache) vm.Store.ClearCache();

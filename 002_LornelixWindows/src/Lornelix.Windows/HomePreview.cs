@@ -19,7 +19,7 @@ internal static class HomePreview
     {
         string previewRoot = Path.Combine(folder, "home-fixture");
         Storage store = new(previewRoot, new DpapiProtector());
-        AccessProfile profile = new("home-design", "Prévia Área41", SourceKind.RemotePlaylist,
+        AccessProfile profile = new("home-design", "Prévia Área41", SourceKind.Playlist,
             "https://example.invalid/demo.m3u", "", "", "");
         store.SaveProfile(profile);
         string[] titles = ["Horizonte 41", "Órbita silenciosa", "O último farol", "Entre tempestades", "Rota do amanhã",

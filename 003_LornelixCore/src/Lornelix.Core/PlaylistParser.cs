@@ -64,7 +64,7 @@ public static partial class PlaylistParser
                 ? ContentKind.Episode
                 : category.Contains("filme", StringComparison.OrdinalIgnoreCase) || category.Contains("movie", StringComparison.OrdinalIgnoreCase) || Regex.IsMatch(uri.AbsolutePath, @"\.(mp4|mkv|avi)$", RegexOptions.IgnoreCase)
                     ? ContentKind.Movie
-                    : ContentKind.Channel;
+                    : ContentKind.Live;
 
             var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uri.AbsoluteUri)));
             var logo = attributes.GetValueOrDefault("tvg-logo", "");

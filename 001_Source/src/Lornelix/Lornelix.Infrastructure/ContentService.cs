@@ -18,7 +18,7 @@ public sealed class ContentService : IContentProvider
   try
   {
   IReadOnlyList<MediaItem> items;
-  if (p.Kind==SourceKind.M3u)
+  if (p.Kind==SourceKind.Playlist)
   {
    foreach(var k in new[]{ContentKind.Live,ContentKind.Movie,ContentKind.Series})progress?.Report(new CatalogLoadProgress(k,false,0));
    string text; Uri source;
@@ -91,7 +91,7 @@ public sealed class ContentService : IContentProvider
  }
  public IReadOnlyList<Uri> GetPlaybackCandidates(AccessProfile p,MediaItem item,StreamFormat format)
  {
-  if(p.Kind==SourceKind.M3u)return new[]{new Uri(item.Url)};
+  if(p.Kind==SourceKind.Playlist)return new[]{new Uri(item.Url)};
   string category=item.Kind switch{ContentKind.Live=>"live",ContentKind.Movie=>"movie",ContentKind.Episode=>"series",_=>throw new InvalidOperationException("Selecione um episódio.")};
   var prefix=$"{category}/{Uri.EscapeDataString(p.Username)}/{Uri.EscapeDataString(p.Password)}/{Uri.EscapeDataString(item.Url)}.";
   var root=SourceValidation.Server(p.Address);
@@ -109,6 +109,7 @@ public sealed class ContentService : IContentProvider
   if(string.IsNullOrWhiteSpace(url))url=p.Kind!=SourceKind.Xtream?store.Cached<string>(p.Id+":epg-address")??"":new Uri(SourceValidation.Server(p.Address),"xmltv.php?username="+Uri.EscapeDataString(p.Username)+"&password="+Uri.EscapeDataString(p.Password)).AbsoluteUri;
   if(string.IsNullOrWhiteSpace(url))url=DerivePlaylistEpg(p.Address)??"";
   if(string.IsNullOrWhiteSpace(url))return Array.Empty<EpgEntry>();
+  if(Uri.TryCreate(url,UriKind.Absolute,out var local)&&local.IsFile)url=local.LocalPath;
   string? xml;
   if(File.Exists(url))
    {

@@ -176,7 +176,7 @@ public sealed class MainViewModel : Observable, IDisposable
         Refresh(reset: false);
     }
 
-    public string? CurrentChannelId => _playing?.Kind == ContentKind.Channel ? _playing.Id : null;
+    public string? CurrentChannelId => _playing?.Kind == ContentKind.Live ? _playing.Id : null;
 
     public sealed record HomeShelf(string Title, IReadOnlyList<MediaItem> Titles, string Section = "Todos");
 
@@ -217,7 +217,7 @@ public sealed class MainViewModel : Observable, IDisposable
     public string CatalogSummary => IsMoviesPage
         ? MovieCount
         : IsSeriesPage
-            ? $"{Items.Count} {(Items.Any(x => x.Kind == ContentKind.SeriesEpisode) ? "títulos" : "séries")}"
+            ? $"{Items.Count} {(Items.Any(x => x.Kind == ContentKind.Episode) ? "títulos" : "séries")}"
             : $"{Items.Count} títulos · {_filter}";
 
     public void ResetMovieFilters()
@@ -259,7 +259,7 @@ public sealed class MainViewModel : Observable, IDisposable
     public string EmptyTitle => Search.Length > 0 ? "Nenhum resultado" : _filter switch { "Favoritos" => "Seus favoritos ficam aqui", "Recentes" => "Seu histórico fica aqui", "Continuar" => "Continue de onde parou", _ => "Seu catálogo começa aqui" };
     public string EmptyMessage => Search.Length > 0 ? "Experimente outro título ou categoria." : _filter switch { "Favoritos" => "Selecione um título e marque a estrela.", "Recentes" => "Os títulos reproduzidos aparecerão aqui.", "Continuar" => "Filmes e episódios iniciados aparecerão aqui.", _ => "Adicione um acesso ou ajuste os filtros." };
 
-    public bool CanSeek => _playing is not null && _playing.Kind != ContentKind.Channel && IsPlaybackActive && Player.DurationMs > 0 && Player.Native.IsSeekable;
+    public bool CanSeek => _playing is not null && _playing.Kind != ContentKind.Live && IsPlaybackActive && Player.DurationMs > 0 && Player.Native.IsSeekable;
     public bool IsSeeking { get; set; }
     private double _seekPercent;
     public double SeekPercent
@@ -276,7 +276,7 @@ public sealed class MainViewModel : Observable, IDisposable
 
     public void RemoveFromContinue()
     {
-        if (SelectedProfile is not { } profile || SelectedItem is not { Kind: not ContentKind.Channel } item)
+        if (SelectedProfile is not { } profile || SelectedItem is not { Kind: not ContentKind.Live } item)
             return;
         if (_playing?.Id == item.Id) Stop();
         var watch = Store.Watches(profile.Id).FirstOrDefault(x => x.ItemId == item.Id);
@@ -335,7 +335,7 @@ public sealed class MainViewModel : Observable, IDisposable
         get
         {
             MediaItem? current = _playing ?? SelectedItem;
-            return current?.Kind == ContentKind.Channel ? current : null;
+            return current?.Kind == ContentKind.Live ? current : null;
         }
     }
 
@@ -520,7 +520,7 @@ public sealed class MainViewModel : Observable, IDisposable
         CancellationToken ct = _loading.Token;
         Status = "Carregando catálogo…";
         MediaItem[] retainedEpisodes = Store.Cached<List<MediaItem>>(profile.Id + ":catalog", true)?
-            .Where(x => x.Kind == ContentKind.SeriesEpisode && x.ParentId.Length > 0).ToArray() ?? [];
+            .Where(x => x.Kind == ContentKind.Episode && x.ParentId.Length > 0).ToArray() ?? [];
         try
         {
             IReadOnlyList<MediaItem> loaded = await Task.Run(() => _provider.GetCatalogAsync(profile, ct), ct);
@@ -581,7 +581,7 @@ public sealed class MainViewModel : Observable, IDisposable
     {
         IEnumerable<MediaItem> source = _filter switch
         {
-            "TV ao vivo" => _catalog.Where(x => x.Kind == ContentKind.Channel),
+            "TV ao vivo" => _catalog.Where(x => x.Kind == ContentKind.Live),
             "Filmes" => _catalog.Where(x => x.Kind == ContentKind.Movie),
             "Séries" => SeriesCatalogItems(),
             _ => _catalog
@@ -595,7 +595,7 @@ public sealed class MainViewModel : Observable, IDisposable
         _ = Dispatcher.CurrentDispatcher.BeginInvoke(() => Changed(nameof(SelectedCategory)), DispatcherPriority.DataBind);
         Changed(nameof(VisibleCategories));
         // Live channels have their own categories and search; restricting them to the Browse filter hides valid EPG rows.
-        MediaItem[] channels = [.. _catalog.Where(x => x.Kind == ContentKind.Channel)];
+        MediaItem[] channels = [.. _catalog.Where(x => x.Kind == ContentKind.Live)];
         _allChannels = [.. channels.Select(x => new ChannelRow(x) { IsCurrent = x.Id == CurrentChannelId })];
         LiveCategories = ["Todas as categorias", .. channels.Select(x => x.Group).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)];
         _liveCategory = "Todas as categorias";
@@ -607,7 +607,7 @@ public sealed class MainViewModel : Observable, IDisposable
     private IEnumerable<MediaItem> SeriesCatalogItems()
     {
         HashSet<string> parents = [.. _catalog.Where(x => x.Kind == ContentKind.Series).Select(x => x.Id)];
-        return _catalog.Where(x => x.Kind == ContentKind.Series || (x.Kind == ContentKind.SeriesEpisode && !parents.Contains(x.ParentId)));
+        return _catalog.Where(x => x.Kind == ContentKind.Series || (x.Kind == ContentKind.Episode && !parents.Contains(x.ParentId)));
     }
 
     private void FilterChannels()
@@ -645,12 +645,12 @@ public sealed class MainViewModel : Observable, IDisposable
         IEnumerable<MediaItem> query = _catalog;
         query = _filter switch
         {
-            "TV ao vivo" => query.Where(x => x.Kind == ContentKind.Channel),
+            "TV ao vivo" => query.Where(x => x.Kind == ContentKind.Live),
             "Filmes" => query.Where(x => x.Kind == ContentKind.Movie),
             "Séries" => SeriesCatalogItems(),
             "Favoritos" => query.Where(x => watches.GetValueOrDefault(x.Id)?.Favorite ?? false),
             "Recentes" => query.Where(x => (watches.GetValueOrDefault(x.Id)?.LastPlayed ?? DateTimeOffset.MinValue) > DateTimeOffset.MinValue).OrderByDescending(x => watches[x.Id].LastPlayed),
-            "Continuar" => query.Where(x => x.Kind != ContentKind.Channel && watches.TryGetValue(x.Id, out var w) && w.PositionMs > 5000 && (w.DurationMs == 0 || w.PositionMs < w.DurationMs - 15000)).OrderByDescending(x => watches[x.Id].LastPlayed),
+            "Continuar" => query.Where(x => x.Kind != ContentKind.Live && watches.TryGetValue(x.Id, out var w) && w.PositionMs > 5000 && (w.DurationMs == 0 || w.PositionMs < w.DurationMs - 15000)).OrderByDescending(x => watches[x.Id].LastPlayed),
             _ => query
         };
         if (!string.IsNullOrWhiteSpace(Search)) query = query.Where(x => x.Name.Contains(Search, StringComparison.CurrentCultureIgnoreCase) || x.Group.Contains(Search, StringComparison.CurrentCultureIgnoreCase));
@@ -697,13 +697,13 @@ public sealed class MainViewModel : Observable, IDisposable
             if (values.Length > 0)
                 HomeShelves.Add(new(title, values, section));
         }
-        Add("Continuar assistindo", "Continuar", Items.Where(x => x.WatchedMs > 5000 && x.Kind != ContentKind.Channel && (x.TotalMs == 0 || x.WatchedMs < x.TotalMs - 15000)).OrderByDescending(x => watches.GetValueOrDefault(x.Id)?.LastPlayed));
-        Add("TV ao Vivo", "TV ao vivo", Items.Where(x => x.Kind == ContentKind.Channel));
+        Add("Continuar assistindo", "Continuar", Items.Where(x => x.WatchedMs > 5000 && x.Kind != ContentKind.Live && (x.TotalMs == 0 || x.WatchedMs < x.TotalMs - 15000)).OrderByDescending(x => watches.GetValueOrDefault(x.Id)?.LastPlayed));
+        Add("TV ao Vivo", "TV ao vivo", Items.Where(x => x.Kind == ContentKind.Live));
         Add("Filmes", "Filmes", Items.Where(x => x.Kind == ContentKind.Movie));
         Add("Séries", "Séries", Items.Where(x => x.Kind == ContentKind.Series));
         Add("Favoritos", "Favoritos", Items.Where(x => _favoriteIds.Contains(x.Id)));
         FeaturedChannels.Clear();
-        foreach (MediaItem item in Items.Where(x => x.Kind == ContentKind.Channel).Take(6))
+        foreach (MediaItem item in Items.Where(x => x.Kind == ContentKind.Live).Take(6))
             FeaturedChannels.Add(item);
         Changed(nameof(FeaturedItem));
     }
@@ -772,7 +772,7 @@ public sealed class MainViewModel : Observable, IDisposable
         await _playGate.WaitAsync(ct);
         try
         {
-            _liveSession = item.Kind == ContentKind.Channel;
+            _liveSession = item.Kind == ContentKind.Live;
             Changed(nameof(IsLiveSession));
             IsBrowsingPlayback = false;
             _playing = null;
@@ -781,10 +781,10 @@ public sealed class MainViewModel : Observable, IDisposable
             await Dispatcher.Yield(DispatcherPriority.Loaded);
             ct.ThrowIfCancellationRequested();
             var watch = Store.Watches(profile.Id).FirstOrDefault(x => x.ItemId == item.Id);
-            long start = item.Kind == ContentKind.Channel || watch is not { DurationMs: > 0 } || watch.PositionMs >= watch.DurationMs - 15000 ? 0 : watch.PositionMs;
+            long start = item.Kind == ContentKind.Live || watch is not { DurationMs: > 0 } || watch.PositionMs >= watch.DurationMs - 15000 ? 0 : watch.PositionMs;
             Status = "Testando formato e abrindo reprodução…";
-            StreamFormat format = Settings.Format == StreamFormat.Auto
-                ? Store.Cached<PlayerSettings>(profile.Id + ":best-format", false)?.Format ?? StreamFormat.Auto
+            StreamFormat format = Settings.Format == StreamFormat.Automatic
+                ? Store.Cached<PlayerSettings>(profile.Id + ":best-format", false)?.Format ?? StreamFormat.Automatic
                 : Settings.Format;
             var playing = await _coordinator.PlayAsync(_provider.GetPlaybackCandidates(profile, item, format), start, Settings, ct);
             ct.ThrowIfCancellationRequested();
@@ -824,7 +824,7 @@ public sealed class MainViewModel : Observable, IDisposable
 
     private async Task TestFormatsAsync()
     {
-        if (SelectedProfile is not { } profile || (_playing ?? SelectedItem) is not { } item || profile.Kind != SourceKind.XtreamCodes || item.Kind != ContentKind.Channel)
+        if (SelectedProfile is not { } profile || (_playing ?? SelectedItem) is not { } item || profile.Kind != SourceKind.Xtream || item.Kind != ContentKind.Live)
         {
             Status = "Selecione um canal TV Xtream para comparar MPEG-TS e HLS.";
             return;
@@ -839,7 +839,7 @@ public sealed class MainViewModel : Observable, IDisposable
             IsPlaybackActive = true;
             await Dispatcher.Yield(DispatcherPriority.Loaded);
             ct.ThrowIfCancellationRequested();
-            var urls = _provider.GetPlaybackCandidates(profile, item, StreamFormat.Auto);
+            var urls = _provider.GetPlaybackCandidates(profile, item, StreamFormat.Automatic);
             List<(int Index, long Ms)> timings = [];
             for (int i = 0; i < urls.Count; i++)
             {
@@ -855,7 +855,7 @@ public sealed class MainViewModel : Observable, IDisposable
                 return;
             }
             var best = timings.OrderBy(x => x.Ms).First();
-            StreamFormat preferred = best.Index == 0 ? StreamFormat.TransportStream : StreamFormat.Hls;
+            StreamFormat preferred = best.Index == 0 ? StreamFormat.MpegTs : StreamFormat.Hls;
             Store.Cache(profile.Id + ":best-format", Settings with { Format = preferred }, TimeSpan.FromDays(1));
             Status = $"Teste concluído. Preferência automática por 24 h: {(best.Index == 0 ? "MPEG-TS" : "HLS")} ({best.Ms} ms). " + string.Join(" · ", timings.Select(x => $"{(x.Index == 0 ? "TS" : "HLS")}: {x.Ms} ms")) + ". Pressione Reproduzir.";
             _log.Write("formats.tested");
@@ -879,7 +879,7 @@ public sealed class MainViewModel : Observable, IDisposable
         {
             Status = "Reconectando…";
             long start = Store.Watches(profile.Id).FirstOrDefault(x => x.ItemId == item.Id)?.PositionMs ?? 0;
-            Uri? playing = await _coordinator.PlayAsync(_provider.GetPlaybackCandidates(profile, item, Settings.Format), item.Kind == ContentKind.Channel ? 0 : start, Settings, ct);
+            Uri? playing = await _coordinator.PlayAsync(_provider.GetPlaybackCandidates(profile, item, Settings.Format), item.Kind == ContentKind.Live ? 0 : start, Settings, ct);
             if (playing is null)
             {
                 _playing = null;
@@ -913,7 +913,7 @@ public sealed class MainViewModel : Observable, IDisposable
         if (_playing is null || _playingProfile is null)
             return;
         var current = Store.Watches(_playingProfile).FirstOrDefault(x => x.ItemId == _playing.Id);
-        Store.SaveWatch(new(_playingProfile, _playing.Id, current?.Favorite ?? false, _playing.Kind == ContentKind.Channel ? 0 : Player.PositionMs, Player.DurationMs, DateTimeOffset.UtcNow));
+        Store.SaveWatch(new(_playingProfile, _playing.Id, current?.Favorite ?? false, _playing.Kind == ContentKind.Live ? 0 : Player.PositionMs, Player.DurationMs, DateTimeOffset.UtcNow));
     }
     public void Stop()
     {
@@ -935,7 +935,7 @@ public sealed class MainViewModel : Observable, IDisposable
         SelectedProfile is { } profile ? _provider.GetEpisodesAsync(profile, item, ct) : Task.FromResult<IReadOnlyList<MediaItem>>([]);
     public async Task PlayFromDetailsAsync(MediaItem item)
     {
-        if (item.Kind == ContentKind.SeriesEpisode)
+        if (item.Kind == ContentKind.Episode)
         {
             if (!_catalog.Any(x => x.Id == item.Id))
                 _catalog.Add(item);
@@ -959,7 +959,7 @@ public sealed class MainViewModel : Observable, IDisposable
             NotifyLiveGuide();
             return;
         }
-        if (item.Kind != ContentKind.Channel)
+        if (item.Kind != ContentKind.Live)
         {
             Now = "Programação disponível para canais de TV ao vivo.";
             NotifyLiveGuide();
@@ -1057,11 +1057,11 @@ public sealed class MainViewModel : Observable, IDisposable
 
     private async Task LoadChannelGuideAsync(bool force = false)
     {
-        if (_disposed || SelectedProfile is not { } profile || (_playing ?? SelectedItem) is not { Kind: ContentKind.Channel } item)
+        if (_disposed || SelectedProfile is not { } profile || (_playing ?? SelectedItem) is not { Kind: ContentKind.Live } item)
             return;
         if (!force && EpgMatcher.Upcoming(_epg, item, DateTimeOffset.UtcNow).Count > 0)
             return;
-        if (profile.Kind != SourceKind.XtreamCodes)
+        if (profile.Kind != SourceKind.Xtream)
             return;
         _channelRequest.Cancel();
         _channelRequest.Dispose();
@@ -1160,7 +1160,7 @@ public sealed class MainViewModel : Observable, IDisposable
         Changed(nameof(CanSeek));
         if (!IsSeeking)
             SeekPercent = CanSeek ? Math.Clamp(Player.PositionMs * 100.0 / Player.DurationMs, 0, 100) : 0;
-        Timeline = _playing?.Kind == ContentKind.Channel ? "AO VIVO" : $"{TimeSpan.FromMilliseconds(Player.PositionMs):hh\\:mm\\:ss} / {TimeSpan.FromMilliseconds(Player.DurationMs):hh\\:mm\\:ss}";
+        Timeline = _playing?.Kind == ContentKind.Live ? "AO VIVO" : $"{TimeSpan.FromMilliseconds(Player.PositionMs):hh\\:mm\\:ss} / {TimeSpan.FromMilliseconds(Player.DurationMs):hh\\:mm\\:ss}";
         UpdateEpg();
         if (_autoGuide && DateTimeOffset.UtcNow >= _nextGuideUpdate)
         {
@@ -1189,7 +1189,7 @@ public sealed class MainViewModel : Observable, IDisposable
         {
             if (_disposed || _playGate.CurrentCount == 0)
                 return;
-            if (_playing?.Kind == ContentKind.Channel)
+            if (_playing?.Kind == ContentKind.Live)
             {
                 new AsyncCommand(ReconnectAsync, Error).Execute(null);
                 return;

@@ -142,7 +142,7 @@ internal static class ExperiencePreview
         var dailyData=Path.Combine(folder,"daily-fixture");var dailyStore=new Storage(dailyData,new DpapiProtector());
         var localList=Path.Combine(dailyData,"daily.m3u");var localVideo=new Uri(Path.Combine(data,"experience.y4m")).AbsoluteUri;
         File.WriteAllText(localList,"#EXTM3U\n#EXTINF:-1,Canal atualizado\n"+localVideo+"\n");
-        var dailyProfile=new AccessProfile("daily","Atualização local",SourceKind.M3uUrl,localList,"","","");
+        var dailyProfile=new AccessProfile("daily","Atualização local",SourceKind.Playlist,localList,"","","");
         dailyStore.SaveProfile(dailyProfile);dailyStore.Cache("daily:catalog",new[]{new MediaItem("old","Filme sintético",ContentKind.Movie,"",localVideo,"","mp4","","","","")},TimeSpan.FromDays(2));
         dailyStore.SavePreference("catalog-sync:daily",new CatalogSyncState(DateTimeOffset.UtcNow.AddDays(-2),null));
         var dailyWindow=new MainWindow(dailyData,false);dailyWindow.Show();

@@ -37,7 +37,7 @@ public sealed class CoverMosaic : UserControl
         if(profile is not null)
         {
             var catalog=store.Cached<List<MediaItem>>(profile.Id+":catalog",true)??[];
-            foreach(var item in catalog.Where(x=>x.Kind is ContentKind.Films or ContentKind.Series).Take(24))
+            foreach(var item in catalog.Where(x=>x.Kind is ContentKind.Movie or ContentKind.Series).Take(24))
             {
                 var key=profile.Id+":art:"+Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(item.ArtworkUrl)));
                 var bytes=store.Cached<byte[]>(key,true);if(bytes is null||bytes.Length>4_000_000)continue;
