@@ -74,6 +74,43 @@ public sealed class MainViewModel : Observable, IDisposable
     private string _channelSearch = "";
     private string _liveCategory = "Todas as categorias";
 
+    public MainViewModel(string? dataFolder = null, bool autoGuide = true)
+    {
+        string folder = dataFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GaldaDex");
+        Store = new Storage(folder, new DpapiProtector());
+        _log = new SafeLog(Path.Combine(folder, "logs"));
+        _http = new HttpClient(new HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.All }) { Timeout = TimeSpan.FromMinutes(2) };
+        _provider = new ContentService(_http, Store, _log);
+        _externalGuide = new MultiEpgService(_http, Store, _log);
+        Artwork = new ArtworkService(_http, Store);
+        Player = new VlcPlayer();
+        Player.Faulted += OnPlaybackError;
+        Player.Ended += OnPlaybackEnded;
+        _coordinator = new PlaybackCoordinator(Player);
+        _autoGuide = autoGuide;
+        _catalogColumns = 1;
+        _guidePreferences = new EpgPreferences();
+        _epgMessage = "Selecione um canal para ver a programação.";
+        Settings = Store.Settings();
+        _volume = Settings.Volume;
+        Player.Volume = _volume;
+        LoadCommand = new AsyncCommand(LoadAsync, Error);
+        PlayCommand = new AsyncCommand(PlaySelectedAsync, Error);
+        TestFormatsCommand = new AsyncCommand(TestFormatsAsync, Error);
+        RefreshEpgCommand = new AsyncCommand(RefreshGuideNowAsync, Error);
+        FavoriteCommand = new RelayCommand(ToggleFavorite, HasCurrentItem);
+        PauseCommand = new RelayCommand(Player.Pause);
+        StopCommand = new RelayCommand(Stop);
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _timer.Tick += OnTimerTick;
+        _timer.Start();
+        foreach (AccessProfile profile in Store.Profiles())
+            Profiles.Add(profile);
+        string? active = Store.Cached<string>("app:active-profile", bypass: true);
+        SelectedProfile = Profiles.FirstOrDefault(x => x.Id == active) ?? Profiles.FirstOrDefault();
+        _log.Write("app.start");
+    }
+
     public IReadOnlyList<ChannelRow> LiveChannels { get; private set; } = [];
     public IReadOnlyList<string> LiveCategories { get; private set; } = [];
 
