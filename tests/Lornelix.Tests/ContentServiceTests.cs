@@ -147,6 +147,14 @@ public sealed class ContentServiceTests : IDisposable
     }
 
     [Fact]
+    public void A_get_php_playlist_address_leads_to_its_xmltv_guide()
+    {
+        Assert.Equal("http://tv.example:8080/base/xmltv.php?username=ana&password=s3nha", ContentService.DerivePlaylistEpg("http://tv.example:8080/base/get.php?type=m3u_plus&username=ana&password=s3nha#x"));
+        Assert.Null(ContentService.DerivePlaylistEpg("http://tv.example/lista.m3u?username=ana&password=s3nha"));
+        Assert.Null(ContentService.DerivePlaylistEpg("http://tv.example/get.php?username=ana"));
+    }
+
+    [Fact]
     public async Task An_hls_manifest_address_becomes_one_live_item()
     {
         using var hls = new TestServer(_ => TestServer.Text("#EXTM3U\n#EXT-X-TARGETDURATION:6\n#EXTINF:6,\nseg1.ts\n"));

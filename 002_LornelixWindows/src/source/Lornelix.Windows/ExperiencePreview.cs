@@ -72,7 +72,7 @@ internal static class ExperiencePreview
         main.ReturnCatalogButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
     }
 
-    private static IEnumerable<T> Widgets<T>(DependencyObject root)where T:DependencyObject
+    internal static IEnumerable<T> Widgets<T>(DependencyObject root)where T:DependencyObject
     {
         for(int i=0;i<VisualTreeHelper.GetChildrenCount(root);i++)
         {
