@@ -54,7 +54,6 @@ public class VideoView : Decorator
             WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, ResizeMode = ResizeMode.NoResize,
             ShowInTaskbar = false, ShowActivated = false, Owner = owner, Content = Content
         };
-        _overlay.DataContext = DataContext;
         PlaceOverlay();
         _overlay.Show();
     }

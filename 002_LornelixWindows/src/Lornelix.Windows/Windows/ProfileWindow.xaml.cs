@@ -37,7 +37,6 @@ public partial class ProfileWindow : Window
     {
         var kind = (SourceKind)KindBox.SelectedIndex;
         string name = NameBox.Text.Trim(), address = AddressBox.Text.Trim(), epg = EpgBox.Text.Trim();
-        if (name.Length == 0) throw new ArgumentException("Informe um nome para o acesso.");
         if (kind == SourceKind.Xtream)
         {
             SourceValidation.Server(address);
