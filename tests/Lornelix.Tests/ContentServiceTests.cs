@@ -8,7 +8,7 @@ namespace Lornelix.Tests;
 
 public sealed class ContentServiceTests : IDisposable
 {
-    private static readonly string Guide = "<tv><channel id=\"um.br\"><display-name>Canal Um</display-name></channel>" +
+    private static readonly string Guide = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><!DOCTYPE tv SYSTEM \"xmltv.dtd\"><tv><channel id=\"um.br\"><display-name>Canal Um</display-name></channel>" +
         "<programme channel=\"um.br\" start=\"20260101100000 +0000\" stop=\"20260101110000 +0000\"><title>Jornal</title></programme></tv>";
     private readonly TempFolder _folder = new();
     private readonly TestServer _server;

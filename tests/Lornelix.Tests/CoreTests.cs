@@ -31,13 +31,13 @@ public sealed class CoreTests
         Assert.False(XmlTvParser.TryDate("20260301203000 +1430", out _));
         Assert.False(XmlTvParser.TryDate("2026-03-01", out _));
 
-        var entries = XmlTvParser.Parse("<tv><channel id=\"a\"><display-name>Canal A</display-name><display-name>A HD</display-name></channel>" +
+        var entries = XmlTvParser.Parse("<?xml version=\"1.0\" encoding=\"utf-8\" ?><!DOCTYPE tv SYSTEM \"xmltv.dtd\"><tv><channel id=\"a\"><display-name>Canal A</display-name><display-name>A HD</display-name></channel>" +
             "<programme channel=\"a\" start=\"20260301200000 +0000\" stop=\"20260301210000 +0000\"><title>Um</title><desc>Texto</desc></programme>" +
             "<programme channel=\"a\" start=\"20260301210000 +0000\" stop=\"20260301200000 +0000\"><title>Invertido</title></programme>" +
             "<programme channel=\"b\" start=\"20260301200000\" stop=\"20260301203000\"/></tv>");
         Assert.Equal(["Um", "Sem título"], entries.Select(x => x.Title));
         Assert.Equal(["Canal A", "A HD"], entries[0].ChannelNames);
-        Assert.Throws<System.Xml.XmlException>(() => XmlTvParser.Parse("<!DOCTYPE tv [<!ENTITY x \"y\">]><tv/>"));
+        Assert.Throws<System.Xml.XmlException>(() => XmlTvParser.Parse("<!DOCTYPE tv [<!ENTITY x \"y\">]><tv>&x;</tv>"));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public static class XmlTvParser
     {
         using var reader = XmlReader.Create(new StringReader(xml), new XmlReaderSettings
         {
-            DtdProcessing = DtdProcessing.Prohibit,
+            DtdProcessing = DtdProcessing.Ignore,
             XmlResolver = null,
             MaxCharactersInDocument = 80_000_000
         });
