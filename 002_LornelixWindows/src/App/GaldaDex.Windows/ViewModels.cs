@@ -509,7 +509,7 @@ public sealed class MainViewModel : Observable, IDisposable
     public ICommand TestFormatsCommand { get; }
     public ICommand RefreshEpgCommand { get; }
 
-    private void Error(Exception e)
+    internal void Error(Exception e)
     {
         _log.Write("operation.failure", e);
         Status = e is ArgumentException
