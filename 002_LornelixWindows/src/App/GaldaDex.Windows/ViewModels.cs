@@ -402,6 +402,8 @@ public sealed class MainViewModel : Observable, IDisposable
 
             Stop();
             _loading.Cancel();
+            _loading.Dispose();
+            _loading = new();
             SelectedItem = null;
             _featured = null;
             _guidePreferences = value == null ? new() : Store.Preference<EpgPreferences>("epg:" + value.Id) ?? new();
@@ -605,6 +607,7 @@ public sealed class MainViewModel : Observable, IDisposable
         _filter = name;
         Changed(nameof(IsMoviesPage));
         Changed(nameof(IsSeriesPage));
+        Changed(nameof(IsLivePage));
         Changed(nameof(IsPosterPage));
         Changed(nameof(PosterSort));
         Changed(nameof(SectionTitle));
