@@ -7,7 +7,7 @@ public sealed class ContentService : IContentProvider
 {
  HttpClient client; Storage store; SafeLog logger;
  public ContentService(HttpClient http, Storage storage, SafeLog log) {client=http;store=storage;logger=log;}
- static string S(JsonElement e,string name,string fallback="") { return e.TryGetProperty(name,out var v)&&v.ValueKind!=JsonValueKind.Null?v.ToString():fallback; }
+ static string Text(JsonElement e,string name,string fallback="") { return e.TryGetProperty(name,out var v)&&v.ValueKind!=JsonValueKind.Null?v.ToString():fallback; }
  public static Uri Api(AccessProfile p,string action="",string extra="")
  { string q="username="+Uri.EscapeDataString(p.Username)+"&password="+Uri.EscapeDataString(p.Password); if(action.Length>0)q+="&action="+Uri.EscapeDataString(action); return new Uri(SourceValidation.Server(p.Address),"player_api.php?"+q+extra); }
  async Task<JsonDocument> Json(AccessProfile p,string action,CancellationToken ct,string extra="")
@@ -31,7 +31,7 @@ public sealed class ContentService : IContentProvider
   else
   {
    using var auth=await Json(p,"",ct);
-   if(!auth.RootElement.TryGetProperty("user_info",out var u)||S(u,"auth","")!="1")throw new UnauthorizedAccessException();
+   if(!auth.RootElement.TryGetProperty("user_info",out var u)||Text(u,"auth","")!="1")throw new UnauthorizedAccessException();
    var list=new List<MediaItem>();
    var feeds=new[]{(ContentKind.Live,"get_live_categories","get_live_streams","stream_id","name"),(ContentKind.Movie,"get_vod_categories","get_vod_streams","stream_id","name"),(ContentKind.Series,"get_series_categories","get_series","series_id","name")};
    foreach(var f in feeds)
@@ -40,7 +40,7 @@ public sealed class ContentService : IContentProvider
     var before=list.Count;
     using(var cats=await Json(p,f.Item2,ct))
      {
-     var categories=new Dictionary<string,string>(); if(cats.RootElement.ValueKind==JsonValueKind.Array)foreach(var c in cats.RootElement.EnumerateArray())categories[S(c,"category_id")]=S(c,"category_name");
+     var categories=new Dictionary<string,string>(); if(cats.RootElement.ValueKind==JsonValueKind.Array)foreach(var c in cats.RootElement.EnumerateArray())categories[Text(c,"category_id")]=Text(c,"category_name");
      using var doc=await Json(p,f.Item3,ct);
      if(doc.RootElement.ValueKind!=JsonValueKind.Array)
       {
@@ -49,8 +49,8 @@ public sealed class ContentService : IContentProvider
       }
      foreach(var it in doc.RootElement.EnumerateArray())
       {
-      string id=S(it,f.Item4); if(id.Length==0) continue;
-      string artwork=S(it,f.Item1==ContentKind.Series?"cover":"stream_icon");
+      string id=Text(it,f.Item4); if(id.Length==0) continue;
+      string artwork=Text(it,f.Item1==ContentKind.Series?"cover":"stream_icon");
       if(artwork.Length>0&&Uri.TryCreate(SourceValidation.Server(p.Address),artwork,out var artworkUri))artwork=artworkUri.AbsoluteUri;
       string backdrop="";
       if(it.TryGetProperty("backdrop_path",out var backdrops))
@@ -60,7 +60,7 @@ public sealed class ContentService : IContentProvider
         if(v.ValueKind==JsonValueKind.String){backdrop=v.GetString()??"";break;}
        }
       if(backdrop.Length>0&&Uri.TryCreate(SourceValidation.Server(p.Address),backdrop,out var backdropUri))backdrop=backdropUri.AbsoluteUri;
-      list.Add(new MediaItem(f.Item1+":"+id,S(it,f.Item5),f.Item1,categories.GetValueOrDefault(S(it,"category_id"),"Sem categoria"),id,S(it,"epg_channel_id"),S(it,"container_extension","mp4"),"",artwork,backdrop,S(it,"plot",S(it,"description"))){ImdbId=S(it,"imdb_id"),TmdbId=S(it,"tmdb_id",S(it,"tmdb"))});
+      list.Add(new MediaItem(f.Item1+":"+id,Text(it,f.Item5),f.Item1,categories.GetValueOrDefault(Text(it,"category_id"),"Sem categoria"),id,Text(it,"epg_channel_id"),Text(it,"container_extension","mp4"),"",artwork,backdrop,Text(it,"plot",Text(it,"description"))){ImdbId=Text(it,"imdb_id"),TmdbId=Text(it,"tmdb_id",Text(it,"tmdb"))});
       }
      }
     progress?.Report(new CatalogLoadProgress(f.Item1,true,list.Count-before));
@@ -77,7 +77,7 @@ public sealed class ContentService : IContentProvider
   catch(Exception ex)when(ex is not OperationCanceledException){logger.Write("catalog.failure",ex);throw;}
  }
  public async Task<IReadOnlyList<MediaItem>> GetEpisodesAsync(AccessProfile p,MediaItem series,CancellationToken ct)
- { if(p.Kind!=SourceKind.Xtream)return Array.Empty<MediaItem>(); string key=p.Id+":episodes:v2:"+series.Id; var cached=store.Cached<List<MediaItem>>(key);if(cached!=null)return cached; using var doc=await Json(p,"get_series_info",ct,"&series_id="+Uri.EscapeDataString(series.Url)); var r=new List<MediaItem>(); if(doc.RootElement.TryGetProperty("episodes",out var episodes)&&episodes.ValueKind==JsonValueKind.Object) foreach(var season in episodes.EnumerateObject().OrderBy(x=>int.TryParse(x.Name,out var v)?v:999))foreach(var e in season.Value.EnumerateArray()){string id=S(e,"id"); if(id.Length>0)r.Add(new MediaItem("Episode:"+id,S(e,"title","Episódio "+S(e,"episode_num")),ContentKind.Episode,"Temporada "+season.Name,id,"",S(e,"container_extension","mp4"),series.Id,series.ArtworkUrl,"",""){SeasonNumber=int.TryParse(season.Name,out var s)?s:0,EpisodeNumber=int.TryParse(S(e,"episode_num"),out var n)?n:0});}
+ { if(p.Kind!=SourceKind.Xtream)return Array.Empty<MediaItem>(); string key=p.Id+":episodes:v2:"+series.Id; var cached=store.Cached<List<MediaItem>>(key);if(cached!=null)return cached; using var doc=await Json(p,"get_series_info",ct,"&series_id="+Uri.EscapeDataString(series.Url)); var r=new List<MediaItem>(); if(doc.RootElement.TryGetProperty("episodes",out var episodes)&&episodes.ValueKind==JsonValueKind.Object) foreach(var season in episodes.EnumerateObject().OrderBy(x=>int.TryParse(x.Name,out var v)?v:999))foreach(var e in season.Value.EnumerateArray()){string id=Text(e,"id"); if(id.Length>0)r.Add(new MediaItem("Episode:"+id,Text(e,"title","Episódio "+Text(e,"episode_num")),ContentKind.Episode,"Temporada "+season.Name,id,"",Text(e,"container_extension","mp4"),series.Id,series.ArtworkUrl,"",""){SeasonNumber=int.TryParse(season.Name,out var s)?s:0,EpisodeNumber=int.TryParse(Text(e,"episode_num"),out var n)?n:0});}
    store.Cache(key,r,TimeSpan.FromHours(6));return r; }
  public async Task<MediaDetails> GetDetailsAsync(AccessProfile p,MediaItem item,CancellationToken ct)
  {
@@ -85,8 +85,8 @@ public sealed class ContentService : IContentProvider
   string key=p.Id+":details:"+item.Id; var cached=store.Cached<MediaDetails>(key);if(cached!=null)return cached;
   using var d=await Json(p,item.Kind==ContentKind.Series?"get_series_info":"get_vod_info",ct,(item.Kind==ContentKind.Series?"&series_id=":"&vod_id=")+Uri.EscapeDataString(item.Url));
   if(!d.RootElement.TryGetProperty("info",out var i)||i.ValueKind!=JsonValueKind.Object) return new MediaDetails("","","","","","","");
-  string release=S(i,"releasedate",S(i,"releaseDate"));
-  var details=new MediaDetails(S(i,"plot",S(i,"description")),release.Length>=4?release[..4]:release,S(i,"duration"),S(i,"rating"),S(i,"genre"),S(i,"imdb_id"),S(i,"tmdb_id",S(i,"tmdb")));
+  string release=Text(i,"releasedate",Text(i,"releaseDate"));
+  var details=new MediaDetails(Text(i,"plot",Text(i,"description")),release.Length>=4?release[..4]:release,Text(i,"duration"),Text(i,"rating"),Text(i,"genre"),Text(i,"imdb_id"),Text(i,"tmdb_id",Text(i,"tmdb")));
   store.Cache(key,details,TimeSpan.FromDays(1));return details;
  }
  public IReadOnlyList<Uri> GetPlaybackCandidates(AccessProfile p,MediaItem item,StreamFormat format)
@@ -158,8 +158,8 @@ public sealed class ContentService : IContentProvider
   var entries=new List<EpgEntry>();
   if(doc.RootElement.TryGetProperty("epg_listings",out var items)&&items.ValueKind==JsonValueKind.Array)
   foreach(var t in items.EnumerateArray())
-   if(long.TryParse(S(t,"start_timestamp",""),out var start)&&long.TryParse(S(t,"stop_timestamp",""),out var stop)&&stop>start&&start>=0&&stop<=253_402_300_799)
-    entries.Add(new EpgEntry(item.EpgId.Length>0?item.EpgId:item.Id,Decode(S(t,"title")),DateTimeOffset.FromUnixTimeSeconds(start),DateTimeOffset.FromUnixTimeSeconds(stop),Decode(S(t,"description")),null));
+   if(long.TryParse(Text(t,"start_timestamp",""),out var start)&&long.TryParse(Text(t,"stop_timestamp",""),out var stop)&&stop>start&&start>=0&&stop<=253_402_300_799)
+    entries.Add(new EpgEntry(item.EpgId.Length>0?item.EpgId:item.Id,Decode(Text(t,"title")),DateTimeOffset.FromUnixTimeSeconds(start),DateTimeOffset.FromUnixTimeSeconds(stop),Decode(Text(t,"description")),null));
   store.Cache(key,entries,TimeSpan.FromMinutes(10));
   return entries;
  }

@@ -32,8 +32,8 @@ public sealed class MultiEpgService
         var names = live.Select(x => Normalize(x.Name)).ToHashSet(); var ids = live.Select(x => x.EpgId).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase); var mappings = options.Mappings ?? new();
         foreach (var source in (options.Sources ?? Defaults).Take(6).Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.Url)))
         {
-            var profiles = source.Url.Contains("{country") ? countries : [""];
-            foreach (var country in profiles)
+            var sourceCountries = source.Url.Contains("{country") ? countries : [""];
+            foreach (var country in sourceCountries)
             {
                 ct.ThrowIfCancellationRequested();
                 var url = Expand(source.Url, country); if (!seen.Add(url)) continue;
@@ -75,7 +75,7 @@ public sealed class MultiEpgService
                 foreach (var item in live)
                 {
                     var list = entries.ContainsKey(item.Id) ? entries[item.Id] : entries[item.Id] = [];
-                    GuideChannel? matched = null; if (mappings.TryGetValue(item.Id, out var selected)) matched = allChannels.GetValueOrDefault(selected); else { var exple = exactIndex.GetValueOrDefault(item.EpgId); if (exple?.Length == 1) matched = exple[0]; else { var fallback = exactNames.GetValueOrDefault(Normalize(item.Name)); if (fallback?.Length == 1) matched = fallback[0]; } }
+                    GuideChannel? matched = null; if (mappings.TryGetValue(item.Id, out var selected)) matched = allChannels.GetValueOrDefault(selected); else { var exact = exactIndex.GetValueOrDefault(item.EpgId); if (exact?.Length == 1) matched = exact[0]; else { var fallback = exactNames.GetValueOrDefault(Normalize(item.Name)); if (fallback?.Length == 1) matched = fallback[0]; } }
                     if (matched is null) continue;
                     foreach (var entry in grouped.GetValueOrDefault(matched.Key) ?? [])
                     {
@@ -94,7 +94,7 @@ public sealed class MultiEpgService
         var entries = new List<EpgEntry>(); var channels = new List<GuideChannel>(); var relevant = new HashSet<string>();
         using var reader = XmlReader.Create(stream, new XmlReaderSettings { Async = true, DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, MaxCharactersInDocument = 160_000_000 });
         var current = DateTimeOffset.UtcNow;
-        while (!reader.EOF) { ct.ThrowIfCancellationRequested(); if (reader.NodeType != XmlNodeType.Element || reader.Name is not ("channel" or "programme")) { await reader.ReadAsync(); continue; } var element = (XElement)await XNode.ReadFromAsync(reader, ct); if (element.Name.LocalName == "channel") { var id = (string?)element.Attribute("id") ?? ""; if (id.Length > 0 && channels.Count < 25_000) { var key = sourceKey + ":" + id; var names2 = element.Elements("display-name").Select(x => x.Value).ToArray(); var name = names2.FirstOrDefault() ?? id; foreach (var alias in names2.DefaultIfEmpty(name)) channels.Add(new(key, id, alias, sourceName)); if (ids.Contains(id) || names2.Any(x => names.Contains(Normalize(x))) || manual.Contains(key)) relevant.Add(key); } continue; } var cid = sourceKey + ":" + (string?)element.Attribute("channel"); if (!relevant.Contains(cid) || entries.Count >= 50_000 || !XmlTvParser.TryDate((string?)element.Attribute("start"), out var start) || !XmlTvParser.TryDate((string?)element.Attribute("stop"), out var stop) || stop <= start || stop < current.AddHours(-14) || start > current.AddDays(7)) continue; entries.Add(new(cid, (string?)element.Element("title") ?? "Sem título", start, stop, ((string?)element.Element("desc") ?? "").Substring(0, Math.Min(1000, ((string?)element.Element("desc") ?? "").Length)), null)); }
+        while (!reader.EOF) { ct.ThrowIfCancellationRequested(); if (reader.NodeType != XmlNodeType.Element || reader.Name is not ("channel" or "programme")) { await reader.ReadAsync(); continue; } var element = (XElement)await XNode.ReadFromAsync(reader, ct); if (element.Name.LocalName == "channel") { var id = (string?)element.Attribute("id") ?? ""; if (id.Length > 0 && channels.Count < 25_000) { var key = sourceKey + ":" + id; var displayNames = element.Elements("display-name").Select(x => x.Value).ToArray(); var name = displayNames.FirstOrDefault() ?? id; foreach (var alias in displayNames.DefaultIfEmpty(name)) channels.Add(new(key, id, alias, sourceName)); if (ids.Contains(id) || displayNames.Any(x => names.Contains(Normalize(x))) || manual.Contains(key)) relevant.Add(key); } continue; } var cid = sourceKey + ":" + (string?)element.Attribute("channel"); if (!relevant.Contains(cid) || entries.Count >= 50_000 || !XmlTvParser.TryDate((string?)element.Attribute("start"), out var start) || !XmlTvParser.TryDate((string?)element.Attribute("stop"), out var stop) || stop <= start || stop < current.AddHours(-14) || start > current.AddDays(7)) continue; entries.Add(new(cid, (string?)element.Element("title") ?? "Sem título", start, stop, ((string?)element.Element("desc") ?? "").Substring(0, Math.Min(1000, ((string?)element.Element("desc") ?? "").Length)), null)); }
         return new(entries, channels, current, 0);
     }
 }
