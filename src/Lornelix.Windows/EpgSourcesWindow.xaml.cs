@@ -24,9 +24,9 @@ public partial class EpgSourcesWindow:Window
   internal EpgPreferences ReadOptions()
   {
     MultiEpgService.Countries(CountryBox.Text);if(!int.TryParse(OffsetBox.Text,out var offset)||offset<-720||offset>840) throw new ArgumentException("Informe o ajuste entre −720 e +840 minutos.");
-    var passwords=new[]{SourceOne.Password,SourceTwo.Password,SourceThree.Password,SourceFour.Password,SourceFive.Password,SourceSix.Password};var enabled=new[]{EnableOne.IsChecked==true,EnableTwo.IsChecked==true,EnableThree.IsChecked==true,EnableFour.IsChecked==true,EnableFive.IsChecked==true,EnableSix.IsChecked==true};
-    for(int i=0;i<6;i++) if(enabled[i])SourceValidation.Http(MultiEpgService.Expand(passwords[i],"BR"));
-    var defaults=MultiEpgService.Defaults;var values=passwords.Select((url,i)=>new EpgSource(defaults[i].Name,url.Trim(),enabled[i])).ToArray();
+    var addresses=new[]{SourceOne.Password,SourceTwo.Password,SourceThree.Password,SourceFour.Password,SourceFive.Password,SourceSix.Password};var enabled=new[]{EnableOne.IsChecked==true,EnableTwo.IsChecked==true,EnableThree.IsChecked==true,EnableFour.IsChecked==true,EnableFive.IsChecked==true,EnableSix.IsChecked==true};
+    for(int i=0;i<6;i++) if(enabled[i])SourceValidation.Http(MultiEpgService.Expand(addresses[i],"BR"));
+    var defaults=MultiEpgService.Defaults;var values=addresses.Select((url,i)=>new EpgSource(defaults[i].Name,url.Trim(),enabled[i])).ToArray();
     var map=new Dictionary<string,string>(_original.Mappings??new());if(_channel!=null){if(_selectedKey==null)map.Remove(_channel.Id);else map[_channel.Id]=_selectedKey;}
     return new(EnableSources.IsChecked==true,CountryBox.Text.ToUpperInvariant(),offset,values,map);
   }

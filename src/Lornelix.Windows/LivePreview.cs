@@ -27,15 +27,15 @@ internal static class LivePreview
         logoImage.EndInit();
 
         const int width = 320, height = 180, frames = 600;
-        var drawing = new DrawingVisual();
-        using (var dc = drawing.RenderOpen())
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
         {
             dc.DrawImage(logoImage, new(0, 0, 320, 180));
         }
-        var visual = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
-        visual.Render(drawing);
+        var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
         byte[] pixelBytes = new byte[width * height * 4];
-        visual.CopyPixels(pixelBytes, width * 4, 0);
+        bitmap.CopyPixels(pixelBytes, width * 4, 0);
         byte[] luma = new byte[width * height];
         byte[] cb = new byte[(width / 2) * (height / 2)], cr = new byte[cb.Length];
         for (int y = 0; y < height; y++)

@@ -91,8 +91,8 @@ public partial class LoginWindow : Window
         LoginProgress.Visibility = Visibility.Visible;
         try
         {
-            var movies = _store.Cached<List<MediaItem>>($"{profile.Id}:catalog", bypass: true);
-            bool sufficient = movies is not null && movies.Count > 0;
+            var catalog = _store.Cached<List<MediaItem>>($"{profile.Id}:catalog", bypass: true);
+            bool sufficient = catalog is not null && catalog.Count > 0;
             if (!sufficient)
             {
                 Notice.Text = "Conectando e carregando seu catálogo…";
