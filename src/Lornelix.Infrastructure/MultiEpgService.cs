@@ -56,8 +56,7 @@ public sealed class MultiEpgService
                             byte[] prefix = new byte[2];
                             int prefixed = await raw.ReadAtLeastAsync(prefix, 2, false, deadline.Token);
                             using var combined = new PrefixStream(prefix.AsMemory(0, prefixed), raw); // no seeking; no O(source) replay buffer
-                            GZipStream? decoder = prefixed == 2 && prefix[0] == 31 && prefix[1] == 139 ? new GZipStream(combined, CompressionMode.Decompress) : null;
-                            using var decoded = decoder;
+                            using GZipStream? decoded = prefixed == 2 && prefix[0] == 31 && prefix[1] == 139 ? new GZipStream(combined, CompressionMode.Decompress) : null;
                             snapshot = await Task.Run(() => ParseAsync(decoded ?? (Stream)combined, hash, source.Name, names, ids, mappings.Values.ToHashSet(), deadline.Token), deadline.Token);
                             if (snapshot.Entries.Count == 0 && _store.Cached<GuideSnapshot>(key, true) is { Entries.Count: > 0 } cached && cached.Entries.Any(x => x.End > DateTimeOffset.UtcNow)) throw new InvalidDataException("Guia sem programação válida; mantendo cache."); // an all-invalid or empty complement cannot replace a good active snapshot
                             _store.Cache(key, snapshot, TimeSpan.FromHours(3));

@@ -76,8 +76,7 @@ public sealed class AppUpdateController:Observable,IDisposable
             var release=_release;
             Message="Baixando e verificando atualização…";HasNotice=true;
             var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GaldaDex","updates");
-            var path=await new UpdateService(_http).DownloadAsync(release,typeof(App).Assembly.GetName().Version,folder,_closing.Token);
-            var installer=path;
+            var installer=await new UpdateService(_http).DownloadAsync(release,typeof(App).Assembly.GetName().Version,folder,_closing.Token);
             if(!await Task.Run(()=>InstallerTrust.IsTrustedUpdate(installer,Environment.ProcessPath),_closing.Token))
             {
                 Message="A assinatura digital do instalador não pôde ser confirmada. A instalação foi bloqueada.";

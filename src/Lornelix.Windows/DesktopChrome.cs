@@ -13,8 +13,7 @@ internal static class DesktopChrome
     {
         if(window.Icon is null)
         {
-            var frame=new IconBitmapDecoder(new Uri("pack://application:,,,/Assets/app.ico"),BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad).Frames.OrderByDescending(x=>x.PixelWidth).First();
-            window.Icon=frame;
+            window.Icon=new IconBitmapDecoder(new Uri("pack://application:,,,/Assets/app.ico"),BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad).Frames.OrderByDescending(x=>x.PixelWidth).First();
         }
         var handle=new WindowInteropHelper(window).Handle;
         var dark=1;

@@ -30,7 +30,7 @@ internal static class LivePreview
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
         {
-            dc.DrawImage(logoImage, new(0, 0, 320, 180));
+            dc.DrawImage(logoImage, new(0, 0, width, height));
         }
         var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);

@@ -83,8 +83,7 @@ public partial class LoginWindow : Window
     internal async Task<bool> TryEnterAsync()
     {
         if (_busy) return false;
-        object? selected = AccessSelector.SelectedItem;
-        if (selected is not AccessProfile profile) { Notice.Text = "Adicione ou selecione um acesso para entrar."; return false; }
+        if (AccessSelector.SelectedItem is not AccessProfile profile) { Notice.Text = "Adicione ou selecione um acesso para entrar."; return false; }
         _busy = true;
         AccessSelector.IsEnabled = EnterButton.IsEnabled = XtreamButton.IsEnabled = PlaylistButton.IsEnabled = EditAccessButton.IsEnabled = false;
         EnterButton.Content = "Conectando…";

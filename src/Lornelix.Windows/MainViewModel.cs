@@ -1023,8 +1023,7 @@ public sealed class MainViewModel : Observable, IDisposable
             entries = [.. _channelGuide.Where(x => x.End > now).OrderBy(x => x.Start).Take(3)];
         ProgramRow[] programs = [.. entries.Select(x =>
         {
-            string title = x.Title;
-            return new ProgramRow(title, $"{x.Start.ToLocalTime():HH:mm} – {x.End.ToLocalTime():HH:mm}", x.Start <= now && x.End > now, Math.Clamp((now - x.Start).TotalSeconds / Math.Max(1, (x.End - x.Start).TotalSeconds) * 100, 0, 100));
+            return new ProgramRow(x.Title, $"{x.Start.ToLocalTime():HH:mm} – {x.End.ToLocalTime():HH:mm}", x.Start <= now && x.End > now, Math.Clamp((now - x.Start).TotalSeconds / Math.Max(1, (x.End - x.Start).TotalSeconds) * 100, 0, 100));
         })];
         LivePrograms = programs;
         NotifyLiveGuide();
