@@ -80,12 +80,12 @@ static class MoviePreview
             if(window.CatalogList.ActualHeight<170||window.CategorySelector.ActualWidth<300||
                 window.MovieSortSelector.ActualHeight<25)
                 throw new InvalidOperationException("Movie filters/viewport clipped at "+size);
-            var idealBitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)window.ActualWidth,
+            var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)window.ActualWidth,
                 (int)window.ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32);
-            idealBitmap.Render(window);
-            var idealEncoder=new System.Windows.Media.Imaging.PngBitmapEncoder();
-            idealEncoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(idealBitmap));
-            using(var f=File.Create(Path.Combine(folder,$"movies-{size.Item1}.png")))idealEncoder.Save(f);
+            bitmap.Render(window);
+            var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();
+            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+            using(var f=File.Create(Path.Combine(folder,$"movies-{size.Item1}.png")))encoder.Save(f);
             results.Add($"requested={size}; actual={window.ActualWidth}x{window.ActualHeight}; cards={cards.Length}; columns={vm.CatalogRows[0].Titles.Count}; cardWidth={cards[0].ActualWidth}; viewport={window.CatalogList.ActualWidth}x{window.CatalogList.ActualHeight}");
         }
         window.Width=1366;window.Height=768;await Task.Delay(150);window.UpdateLayout();
