@@ -28,7 +28,7 @@ public sealed class PlaybackCoordinator(IPlayer player)
                 }
             }
 
-            if (attempt < settings.RetryCount)
+            if (attempt < Math.Clamp(settings.RetryCount, 0, 5))
             {
                 await Task.Delay(
                     TimeSpan.FromSeconds(Math.Min(8, Math.Pow(2, attempt))),

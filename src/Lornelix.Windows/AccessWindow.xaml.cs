@@ -135,7 +135,7 @@ public partial class AccessWindow : Window
         {
             TestNotice.Text = await ConnectionTester(profile, _test.Token);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_test!.IsCancellationRequested)
         {
             TestNotice.Text = "Teste cancelado.";
         }

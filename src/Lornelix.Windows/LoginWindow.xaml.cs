@@ -104,7 +104,7 @@ public partial class LoginWindow : Window
             Notice.Text = "Acesso pronto.";
             return true;
         }
-        catch (OperationCanceledException) { Notice.Text = "Entrada cancelada."; return false; }
+        catch (OperationCanceledException) when (_loading.IsCancellationRequested) { Notice.Text = "Entrada cancelada."; return false; }
         catch (UnauthorizedAccessException) { Notice.Text = "A fonte recusou o acesso. Confira servidor, usuário e senha em Editar acesso."; return false; }
         catch (Exception) { Notice.Text = "Não foi possível carregar o catálogo. Confira o acesso e a conexão e tente novamente."; return false; }
         finally { _busy = false; AccessSelector.IsEnabled = EnterButton.IsEnabled = XtreamButton.IsEnabled = PlaylistButton.IsEnabled = true; EditAccessButton.IsEnabled = AccessSelector.SelectedItem is AccessProfile; EnterButton.Content = "Entrar no catálogo"; LoginProgress.Visibility = Visibility.Hidden; }

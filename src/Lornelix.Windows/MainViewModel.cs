@@ -571,7 +571,7 @@ public sealed class MainViewModel : Observable, IDisposable
             Store.Cache(profile.Id + ":catalog", _catalog, TimeSpan.FromHours(6));
             Status = $"{_catalog.Count} títulos carregados.";
         }
-        catch (Exception error) when (error is not OperationCanceledException)
+        catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             ct.ThrowIfCancellationRequested();
             if (SelectedProfile?.Id != profile.Id)

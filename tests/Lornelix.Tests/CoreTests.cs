@@ -76,6 +76,12 @@ public sealed class CoreTests
         Assert.Null(await new PlaybackCoordinator(never).PlayAsync(candidates, 0, new PlayerSettings(RetryCount: 1), CancellationToken.None));
         Assert.Equal(4, never.Tries.Count);
 
+        using var stopped = new CancellationTokenSource();
+        var tries = 0;
+        var last = new ScriptedPlayer(_ => { if (++tries == 6) stopped.Cancel(); return false; });
+        Assert.Null(await new PlaybackCoordinator(last).PlayAsync([candidates[0]], 0, new PlayerSettings(RetryCount: 10), stopped.Token));
+        Assert.Equal(6, tries);
+
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new PlaybackCoordinator(never).PlayAsync(candidates, 0, new PlayerSettings(), cancelled.Token));
